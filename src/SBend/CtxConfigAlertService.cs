@@ -167,6 +167,9 @@ namespace SBend
                     msg.Body = msg.Body.Replace("[objectName]", rowCtxObjects[0].ObjectName);
 
                     msg.IsBodyHtml = true;
+                    // the template is one line of over 1000 characters, more than SMTP allows;
+                    // UTF-8 bodies go out base64 encoded, in short lines
+                    msg.BodyEncoding = System.Text.Encoding.UTF8;
                     msg.From = myFromAddress;
                     msg.To.Add(myToAddress);
 

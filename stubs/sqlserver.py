@@ -131,7 +131,7 @@ def read_param(reader):
 class Handler(socketserver.BaseRequestHandler):
     def receive(self):
         """One whole message: its type and its payload, or None when the client has gone."""
-        payload, kind = b"", None
+        payload = b""
         while True:
             header = self.read(8)
             if header is None:
@@ -178,16 +178,16 @@ class Handler(socketserver.BaseRequestHandler):
         reader = Reader(payload)
         reader.take(struct.unpack("<I", payload[:4])[0])  # ALL_HEADERS
         params = {}
-        if kind == 0x01:
-            sql = reader.take(len(payload)).decode("utf-16-le")
-        else:
-            reader.take(2 + 2 + 2)  # 0xFFFF, proc id 10 (sp_executesql), option flags
-            sql = read_param(reader)[1]
-            read_param(reader)  # the parameters' declarations
-            while reader.pos < len(payload):
-                name, value = read_param(reader)
-                params[name.lstrip("@")] = value
         try:
+            if kind == 0x01:
+                sql = reader.take(len(payload)).decode("utf-16-le")
+            else:
+                reader.take(2 + 2 + 2)  # 0xFFFF, proc id 10 (sp_executesql), option flags
+                sql = read_param(reader)[1]
+                read_param(reader)  # the parameters' declarations
+                while reader.pos < len(payload):
+                    name, value = read_param(reader)
+                    params[name.lstrip("@")] = value
             return result(db.execute(sql, params))
         except (sqlite3.Error, ValueError) as ex:
             return error(str(ex))

@@ -58,20 +58,24 @@ namespace SBend
             InitializeEventLog();
 
             timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
-            // Timer starts before the first SendAlerts call, so a long first run can overlap with
-            // a tick; System.Timers raises Elapsed on a pool thread, so runs may run concurrently.
+            // Timer starts before the first SendAlerts call, and System.Timers raises Elapsed on a
+            // pool thread; runs hold sqlConn's lock, so they never overlap on the one connection.
             timer.Interval = GetInterval();
             timer.Enabled = true;
 
             // this might fire the alert if Service restarts
-            SendAlerts();
+            lock (sqlConn) SendAlerts();
 
         }
 
         // Fires on each tick of the timer
         void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            SendAlerts();
+            // a tick that comes while a run still goes is skipped; the next tick mails its changes
+            if (!System.Threading.Monitor.TryEnter(sqlConn))
+                return;
+            try { SendAlerts(); }
+            finally { System.Threading.Monitor.Exit(sqlConn); }
         }
 
         /// <summary>
@@ -108,11 +112,10 @@ namespace SBend
             {
                 // something wrong with query
                 el.WriteEntry(ex.Message, EventLogEntryType.Error);
+                // mail nothing from a partial load; the next tick reads it all again
+                return;
             }
 
-            // Reached even when the fill above failed; rows loaded before the failing Fill are
-            // still processed, so a partial load can send mail for changes whose object rows were
-            // never read.
             if (dsChanges.CtxLog_AdminTask_LogEntry.Rows.Count > 0)
             {
                 SendEmails(ref dsChanges);
@@ -156,8 +159,8 @@ namespace SBend
                     // store the userName
                     msg.Body = msg.Body.Replace("[userName]", dsRow.LogonUserName);
 
-                    // store the dateTime number of hours = utcOffset
-                    msg.Body = msg.Body.Replace("[DateTime]", dsRow.DateTime.AddHours(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours).ToString());
+                    // store the dateTime, held in UTC, as local time
+                    msg.Body = msg.Body.Replace("[DateTime]", DateTime.SpecifyKind(dsRow.DateTime, DateTimeKind.Utc).ToLocalTime().ToString());
 
                     // find the object information
                     DataSetConfigChanges.CtxLog_AdminTask_ObjectRow[] rowCtxObjects = (DataSetConfigChanges.CtxLog_AdminTask_ObjectRow[])dsRow.GetChildRows("FK__CtxLog_AdminTask__014935CB");
@@ -173,11 +176,12 @@ namespace SBend
                     msg.From = myFromAddress;
                     msg.To.Add(myToAddress);
 
-                    System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(strSMTPServer);
-                    smtp.Port = iPort;
-                    smtp.Send(msg);
-
-                    msg.Dispose();
+                    using (msg)
+                    using (System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(strSMTPServer))
+                    {
+                        smtp.Port = iPort;
+                        smtp.Send(msg);
+                    }
 
                     // if sent then update sentLog table
                     DataSetConfigChanges.AlertsRow dr = dsChanges.Alerts.FindByLogEntry_RecordID(dsRow.LogEntry_RecordID);

@@ -136,15 +136,14 @@ namespace SBend.Tests
 
             Run();
 
-            int offset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
             List<string> mails = Mails();
             Assert.Equal(2, mails.Count);
             string alice = Assert.Single(mails, m => m.Contains("Farm policy Printing"));
             Assert.Contains(@"CORP\alice", alice);
-            Assert.Contains(first.AddHours(offset).ToString(), alice);
+            Assert.Contains(DateTime.SpecifyKind(first, DateTimeKind.Utc).ToLocalTime().ToString(), alice);
             string bob = Assert.Single(mails, m => m.Contains("Server XA01"));
             Assert.Contains(@"CORP\bob", bob);
-            Assert.Contains(second.AddHours(offset).ToString(), bob);
+            Assert.Contains(DateTime.SpecifyKind(second, DateTimeKind.Utc).ToLocalTime().ToString(), bob);
             Assert.Equal(new[] { 1, 2 }, Alerted());
 
             Run();
@@ -164,6 +163,21 @@ namespace SBend.Tests
 
             Assert.Equal(new[] { 7 }, Alerted());
             Assert.Contains("Application Notepad", Assert.Single(Mails()));
+        }
+
+        [Fact]
+        public void TickDuringALongRunMailsNoChangeTwice()
+        {
+            // enough changes that the first run outlasts the 2 second interval
+            for (int id = 1; id <= 150; id++)
+                AddChange(id, DateTime.UtcNow, "admin", "Server XA" + id);
+
+            Service service = new Service();
+            service.Start();
+            service.Stop();
+
+            Assert.Equal(150, Alerted().Count);
+            Assert.Equal(150, Mails().Count);
         }
 
         [Fact]

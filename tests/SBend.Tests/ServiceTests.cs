@@ -29,7 +29,7 @@ namespace SBend.Tests
         class Service : CtxConfigAlertService
         {
             public void Start() { OnStart(new string[0]); }
-            public void Stop() { OnStop(); }
+            public new void Stop() { OnStop(); }
         }
 
         public ServiceTests()

@@ -172,9 +172,7 @@ namespace SBend.Tests
             for (int id = 1; id <= 150; id++)
                 AddChange(id, DateTime.UtcNow, "admin", "Server XA" + id);
 
-            Service service = new Service();
-            service.Start();
-            service.Stop();
+            Run();
 
             Assert.Equal(150, Alerted().Count);
             Assert.Equal(150, Mails().Count);
